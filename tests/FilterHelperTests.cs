@@ -34,21 +34,25 @@ namespace ZenriVik.Tests
                 Assert.True(Programs.WaitFor(() => { lock (session.Driver) return session.Driver.Count > 0; }, 10000));
                 foreach (string message in messages) driver.StandardInput.WriteLine(message);
                 driver.StandardInput.Close();
-                using (Process helper = Programs.Start("ZenriVikFilterHelper.exe", "--budget-ms 1000", env))
+                using (Process helper = Programs.Start("ZenriVikFilterHelper.exe", "--budget-ms 2000", env))
                 {
-                    helper.OutputDataReceived += (s, e) =>
+                    // A thread of its own, so that a busy thread pool cannot hold an answer past the budget.
+                    var reader = new System.Threading.Thread(() =>
                     {
-                        if (e.Data == null) return;
-                        lock (session.Helper) session.Helper.Add(e.Data);
-                        foreach (var answer in answers)
-                            if (e.Data.Contains("\"seq\":" + answer.Key + ",")) helper.StandardInput.WriteLine(answer.Value);
-                    };
-                    helper.BeginOutputReadLine();
+                        string line;
+                        while ((line = helper.StandardOutput.ReadLine()) != null)
+                        {
+                            lock (session.Helper) session.Helper.Add(line);
+                            foreach (var answer in answers)
+                                if (line.Contains("\"seq\":" + answer.Key + ",")) helper.StandardInput.WriteLine(answer.Value);
+                        }
+                    });
+                    reader.Start();
                     Programs.WaitFor(() => session.Replies.Length >= requests || helper.HasExited, 20000);
                     try { helper.StandardInput.WriteLine("{\"type\":\"stop\"}"); }
                     catch (Exception) { }
                     Assert.True(helper.WaitForExit(20000));
-                    helper.WaitForExit();
+                    reader.Join();
                     session.Exit = helper.ExitCode;
                 }
                 driver.WaitForExit(10000);

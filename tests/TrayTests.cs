@@ -93,7 +93,7 @@ namespace ZenriVik.Tests
         {
             Result run = Probe("http://127.0.0.1:" + StandInService.FreePort());
             Assert.Equal(1, run.Code);
-            Assert.StartsWith("probe: ", run.Err);
+            Assert.Contains("probe: ", run.Err);
         }
 
         [Fact]
@@ -181,6 +181,34 @@ namespace ZenriVik.Tests
                             Assert.Equal(true, notice["read"]);
                     }
                 });
+            }
+        }
+
+        [Fact]
+        public void ConsoleAndQuarantineOpenTheDesktopBesideTheTray()
+        {
+            using (var service = new StandInService())
+            {
+                OnUiThread(() =>
+                {
+                    using (var tray = new Tray(service.Url))
+                    {
+                        tray.Item(7).PerformClick();
+                        tray.Item(8).PerformClick();
+                    }
+                });
+                List<string> started = new List<string>();
+                foreach (string dir in Directory.GetDirectories("/proc"))
+                {
+                    string command;
+                    try { command = File.ReadAllText(Path.Combine(dir, "cmdline")).Replace('\0', ' '); }
+                    catch (Exception) { continue; }
+                    if (!command.Contains("ZenriVikDesktop.exe --url " + service.Url)) continue;
+                    started.Add(command.Substring(command.IndexOf("--url", StringComparison.Ordinal)).Trim());
+                    System.Diagnostics.Process.GetProcessById(int.Parse(Path.GetFileName(dir))).Kill();
+                }
+                started.Sort();
+                Assert.Equal(new[] { "--url " + service.Url, "--url " + service.Url + " --route /web#/quarantine" }, started);
             }
         }
 

@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+namespace ZenriVik.Tests
+{
+    public class DesktopTests
+    {
+        /// <summary>A desktop run with its own local application data folder, where window.txt lives.</summary>
+        private static Result Probe(string url, string dataHome, int probeMs)
+        {
+            return Programs.Run("ZenriVikDesktop.exe", "--probe " + probeMs + " --url " + url,
+                new Dictionary<string, string> { { "XDG_DATA_HOME", dataHome } });
+        }
+
+        [Fact]
+        public void ProbeLoadsTheConsoleAndKeepsTheWindowBounds()
+        {
+            using (var service = new StandInService())
+            {
+                string dataHome = Programs.NewFolder();
+                string bounds = Path.Combine(dataHome, "ZenriVik", "window.txt");
+                Directory.CreateDirectory(Path.GetDirectoryName(bounds));
+                File.WriteAllText(bounds, "1000;700;40;30;0");
+
+                Result run = Probe(service.Url, dataHome, 30000);
+                Assert.Equal(0, run.Code);
+                Assert.Contains("desktop probe ok: title=\"ZenriVik — Consolă\" text=", run.Out);
+                Assert.Contains("shell=\"true\"", run.Out);
+                Assert.Equal("1000;700;40;30;0", File.ReadAllText(bounds));
+                Assert.True(Directory.Exists(Path.Combine(dataHome, "ZenriVik", "WebView2")));
+            }
+        }
+
+        [Fact]
+        public void ProbeWithoutServiceRunsOutOfTime()
+        {
+            Result run = Probe("http://127.0.0.1:" + StandInService.FreePort(), Programs.NewFolder(), 3000);
+            Assert.NotEqual(0, run.Code);
+            Assert.DoesNotContain("desktop probe ok", run.Out);
+        }
+    }
+}
