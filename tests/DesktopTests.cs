@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ZenriVik.Tests
@@ -29,6 +31,19 @@ namespace ZenriVik.Tests
                 Assert.Contains("shell=\"true\"", run.Out);
                 Assert.Equal("1000;700;40;30;0", File.ReadAllText(bounds));
                 Assert.True(Directory.Exists(Path.Combine(dataHome, "ZenriVik", "WebView2")));
+            }
+        }
+
+        [Fact]
+        public void WaitsForAServiceThatStartsLater()
+        {
+            int port = StandInService.FreePort();
+            var later = Task.Run(() => { Thread.Sleep(4000); return new StandInService(port); });
+            Result run = Probe("http://127.0.0.1:" + port, Programs.NewFolder(), 30000);
+            using (later.Result)
+            {
+                Assert.Equal(0, run.Code);
+                Assert.Contains("desktop probe ok:", run.Out);
             }
         }
 

@@ -20,9 +20,9 @@ namespace ZenriVik.Tests
         public readonly string Watched = Programs.NewFolder();
         private readonly Process node;
 
-        public StandInService()
+        public StandInService(int port = 0)
         {
-            Url = "http://127.0.0.1:" + FreePort();
+            Url = "http://127.0.0.1:" + (port > 0 ? port : FreePort());
             var info = new ProcessStartInfo("node", "\"" + Path.Combine(Programs.Root, "stubs", "server.js") + "\"");
             info.UseShellExecute = false;
             info.EnvironmentVariables["ZENRIVIK_HTTP_PORT"] = new Uri(Url).Port.ToString();

@@ -2,8 +2,8 @@
  * Shows the local service's web console in an embedded WebView2 inside a single form, with a
  * status overlay covering it until the console page has loaded. Startup runs in a fixed order. The
  * Shown event calls StartAsync, which builds a WebView2 environment. OnCoreInitialized then locks
- * down the browser settings and starts a one-second timer, whose first tick checks the health
- * endpoint on a worker thread and navigates if it answers. A successful navigation hides the
+ * down the browser settings and starts a one-second timer, whose ticks check the health
+ * endpoint on a worker thread and navigate once it answers. A successful navigation hides the
  * overlay and, when probeMs is positive, runs a script-based self-check that prints a report, sets
  * ProbeExitCode and closes the window. Window geometry is read from a semicolon-separated file
  * before the form shows and written back when it closes.
@@ -72,6 +72,10 @@ namespace ZenriVik.Desktop
         /// </summary>
         private bool navigated;
         private string probeReport;
+        /// <summary>
+        /// True while a health check started by OnPoll has not reported back.
+        /// </summary>
+        private bool checking;
 
         /// <summary>
         /// Stays 0 unless the self-check catches an exception, which sets it to 1.
@@ -295,7 +299,7 @@ namespace ZenriVik.Desktop
 
         /// <summary>
         /// Before the core is ready, Retry rebuilds the whole environment. Afterwards it restarts
-        /// polling from zero, so the next tick is again the first one and repeats the health check.
+        /// polling from zero, so the next tick repeats the health check.
         /// </summary>
         private void Retry()
         {
@@ -374,7 +378,7 @@ namespace ZenriVik.Desktop
             };
             view.CoreWebView2.NavigationCompleted += OnNavigationCompleted;
 
-            // The counter is reset so the first tick performs the health check.
+            // The counter is reset so the countdown starts afresh.
             elapsedSeconds = 0;
             ShowOverlay("Se conectează la serviciul ZenriVik…", "Aștept ca serviciul să răspundă.", false);
             pollTimer.Start();
@@ -404,11 +408,12 @@ namespace ZenriVik.Desktop
         private void OnPoll()
         {
             elapsedSeconds++;
-            // Only the first tick after each start runs the health check, so the blocking request
-            // of up to 4 s stays off the UI thread. Later ticks just advance the countdown until
-            // Navigate stops the timer or the limit is reached.
-            if (elapsedSeconds == 1)
+            // A tick starts a health check when none is running, so the blocking request of up to
+            // 4 s stays off the UI thread and at most one is in flight. Ticks in between just
+            // advance the countdown until Navigate stops the timer or the limit is reached.
+            if (!checking)
             {
+                checking = true;
                 Task<bool> health = Task.Run(delegate { return Healthy(); });
                 health.ContinueWith(delegate(Task<bool> task)
                 {
@@ -417,6 +422,7 @@ namespace ZenriVik.Desktop
                     bool ok = task.Status == TaskStatus.RanToCompletion && task.Result;
                     SafeInvoke(delegate
                     {
+                        checking = false;
                         if (ok) Navigate();
                         else UpdateWaiting();
                     });

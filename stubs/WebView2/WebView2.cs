@@ -114,12 +114,23 @@ namespace Microsoft.Web.WebView2.Core
                     if (success)
                     {
                         document = loaded.Result;
-                        showText(document.Body != null ? document.Body.TextContent : string.Empty);
+                        StringBuilder text = new StringBuilder();
+                        if (document.Body != null) AppendText(document.Body, text);
+                        showText(text.ToString().Trim());
                     }
                     EventHandler<CoreWebView2NavigationCompletedEventArgs> handler = NavigationCompleted;
                     if (handler != null) handler(this, new CoreWebView2NavigationCompletedEventArgs(success));
                 });
             });
+        }
+
+        /// <summary>The page's text, a line for each block element, in place of the rendered page.</summary>
+        private static void AppendText(INode node, StringBuilder text)
+        {
+            if (node.NodeType == NodeType.Text) text.Append(node.TextContent);
+            foreach (INode child in node.ChildNodes) AppendText(child, text);
+            IElement element = node as IElement;
+            if (element != null && element.LocalName != "a" && element.LocalName != "span" && element.LocalName != "b") text.Append("\r\n");
         }
 
         /// <summary>Fetches the page and parses it; a status outside 2xx throws.</summary>
@@ -164,18 +175,23 @@ namespace Microsoft.Web.WebView2.WinForms
     /// <summary>The control: shows the loaded page's text in place of the rendered page.</summary>
     public class WebView2 : Control
     {
-        private readonly TextBox page;
+        private string pageText = string.Empty;
 
         public WebView2()
         {
-            page = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.Vertical };
-            Controls.Add(page);
+            ResizeRedraw = true;
         }
 
         public Color DefaultBackgroundColor
         {
-            get { return page.BackColor; }
-            set { page.BackColor = value; }
+            get { return BackColor; }
+            set { BackColor = value; }
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            TextRenderer.DrawText(e.Graphics, pageText, Font, ClientRectangle, ForeColor, TextFormatFlags.WordBreak);
         }
 
         public CoreWebView2 CoreWebView2 { get; private set; }
@@ -184,7 +200,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
-            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this, delegate(string text) { page.Text = text; });
+            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this, delegate(string text) { pageText = text; Invalidate(); });
             EventHandler<CoreWebView2InitializationCompletedEventArgs> handler = CoreWebView2InitializationCompleted;
             if (handler != null) handler(this, new CoreWebView2InitializationCompletedEventArgs(null));
             return Task.FromResult(0);
