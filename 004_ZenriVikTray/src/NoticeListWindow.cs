@@ -20,10 +20,10 @@ namespace ZenriVik.Tray
             Font = new Font("Segoe UI", 9f);
 
             ListView list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
-            list.Columns.Add("Titlu", 200);
-            list.Columns.Add("Mesaj", 300);
+            list.Columns.Add("Titlu", 190);
+            list.Columns.Add("Mesaj", 290);
             list.Columns.Add("Nivel", 70);
-            list.Columns.Add("Ora", 130);
+            list.Columns.Add("Ora", 150);
             foreach (object entry in notices)
             {
                 Dictionary<string, object> notice = entry as Dictionary<string, object>;
