@@ -22,6 +22,7 @@
 #include <sys/socket.h>
 #include <sys/un.h>
 #include <unistd.h>
+#include "port.h"
 
 #define MESSAGE_SIZE 2100
 #define PATH_OFFSET 52
@@ -57,17 +58,8 @@ int main(int argc, char **argv)
         if (strcmp(argv[i], "--port") == 0) name = argv[++i];
         else if (strcmp(argv[i], "--version") == 0) version = (uint32_t)atoi(argv[++i]);
     }
-    const char *dir = getenv("ZENRIVIK_PORT_DIR");
-    if (dir == NULL || *dir == '\0') dir = getenv("TMPDIR");
-    if (dir == NULL || *dir == '\0') dir = "/tmp";
     struct sockaddr_un address;
-    memset(&address, 0, sizeof address);
-    address.sun_family = AF_UNIX;
-    size_t at = (size_t)snprintf(address.sun_path, sizeof address.sun_path, "%s/", dir);
-    while (*name == '\\') name++;
-    for (; *name && at + 6 < sizeof address.sun_path; name++)
-        address.sun_path[at++] = (*name == '\\' || *name == '/') ? '_' : *name;
-    strcpy(address.sun_path + at, ".sock");
+    port_address(&address, name);
 
     int listener = socket(AF_UNIX, SOCK_STREAM, 0);
     unlink(address.sun_path);

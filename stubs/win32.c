@@ -30,6 +30,7 @@
 #include <sys/un.h>
 #include <time.h>
 #include <unistd.h>
+#include "port.h"
 
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_ACCESS_DENIED 5
@@ -465,17 +466,12 @@ int FilterConnectCommunicationPort(const WCHAR *name, uint32_t options, const vo
     (void)context_size;
     (void)security;
     *port_handle = NULL;
-    const char *dir = getenv("ZENRIVIK_PORT_DIR");
-    if (dir == NULL || *dir == '\0') dir = getenv("TMPDIR");
-    if (dir == NULL || *dir == '\0') dir = "/tmp";
     struct sockaddr_un address;
-    memset(&address, 0, sizeof address);
-    address.sun_family = AF_UNIX;
-    size_t at = (size_t)snprintf(address.sun_path, sizeof address.sun_path, "%s/", dir);
-    while (*name == '\\') name++;
-    for (; *name && at + 6 < sizeof address.sun_path; name++)
-        address.sun_path[at++] = (*name == '\\' || *name == '/' || *name > 0x7E) ? '_' : (char)*name;
-    strcpy(address.sun_path + at, ".sock");
+    char ascii[sizeof address.sun_path];
+    size_t length = 0;
+    for (; name[length] && length + 1 < sizeof ascii; length++) ascii[length] = name[length] > 0x7E ? '_' : (char)name[length];
+    ascii[length] = '\0';
+    port_address(&address, ascii);
     int fd = socket(AF_UNIX, SOCK_STREAM | SOCK_CLOEXEC, 0);
     if (fd < 0) return HRESULT_FROM_WIN32(ERROR_ACCESS_DENIED);
     if (connect(fd, (struct sockaddr *)&address, sizeof address) != 0)
