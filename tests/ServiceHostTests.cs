@@ -35,6 +35,34 @@ namespace ZenriVik.Tests
         }
 
         [Fact]
+        public void CtrlCInTheConsoleStopsTheChildAndExits0()
+        {
+            string work = Programs.NewFolder();
+            string script = Script(work, "require('fs').writeFileSync(process.argv[1] + '.pid', String(process.pid)); setInterval(function () {}, 1000);");
+            // script(1) gives the host a terminal, where Ctrl+C is a keystroke as for a user.
+            var info = new ProcessStartInfo("script", "-qfec \"mono " + Path.Combine(Programs.Bin, "ZenriVikService.exe") + " --console " + Node + " " + script + " " + work + "\" /dev/null");
+            info.UseShellExecute = false;
+            info.RedirectStandardInput = true;
+            info.RedirectStandardOutput = true;
+            using (Process host = Process.Start(info))
+            {
+                var seen = new System.Text.StringBuilder();
+                while (!seen.ToString().Contains("press Ctrl+C") || !File.Exists(script + ".pid"))
+                {
+                    int next = host.StandardOutput.Read();
+                    Assert.NotEqual(-1, next);
+                    seen.Append((char)next);
+                }
+                int child = int.Parse(File.ReadAllText(script + ".pid"));
+                host.StandardInput.Write("\u0003");
+                host.StandardInput.Flush();
+                Assert.True(host.WaitForExit(20000));
+                Assert.Equal(0, host.ExitCode);
+                Assert.True(Programs.WaitFor(() => !Programs.Alive(child), 10000));
+            }
+        }
+
+        [Fact]
         public void ProbeReportsWhetherTheChildStayedAlive()
         {
             string work = Programs.NewFolder();
