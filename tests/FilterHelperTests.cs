@@ -101,12 +101,26 @@ namespace ZenriVik.Tests
         }
 
         [Fact]
-        public void PortErrorsAndProtocolMismatchSetTheExitCode()
+        public void PortReadAndProtocolErrorsSetTheExitCode()
         {
             var env = new Dictionary<string, string> { { "ZENRIVIK_PORT_DIR", Programs.NewFolder() } };
             Result missing = Programs.Run("ZenriVikFilterHelper.exe", "--port \\NobodyListens", env);
             Assert.Equal(2, missing.Code);
             Assert.Contains("\"code\":\"port-not-found\"", missing.Out);
+
+            // A driver that goes away while the helper waits for a message.
+            using (Process driver = Programs.Start("zenrivik-filterdriver", "", env))
+            {
+                Assert.StartsWith("listening", driver.StandardOutput.ReadLine());
+                using (Process helper = Programs.Start("ZenriVikFilterHelper.exe", "", env))
+                {
+                    Assert.Contains("\"type\":\"connected\"", helper.StandardOutput.ReadLine());
+                    driver.Kill();
+                    Assert.Contains("\"code\":\"read-failed\"", helper.StandardOutput.ReadLine());
+                    Assert.True(helper.WaitForExit(20000));
+                    Assert.Equal(5, helper.ExitCode);
+                }
+            }
 
             Session session = Run("--version 3", new[] { "request 1 \\Device\\HarddiskVolume3\\a.exe" }, new Dictionary<int, string>());
             Assert.Equal(6, session.Exit);

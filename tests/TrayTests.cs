@@ -131,6 +131,29 @@ namespace ZenriVik.Tests
         }
 
         [Fact]
+        public void ServiceGoingAwayAndComingBackShowsInTheMenu()
+        {
+            int port = StandInService.FreePort();
+            var service = new StandInService(port);
+            OnUiThread(() =>
+            {
+                using (var tray = new Tray(service.Url))
+                {
+                    Pump(() => tray.Item(0).Text.StartsWith("Protecție activă"));
+                    service.Dispose();
+                    Pump(() => tray.Item(0).Text == "Serviciul ZenriVik nu răspunde");
+                    Assert.Equal("zenrivik-paused", tray.State);
+                    Assert.Equal("ZenriVik — serviciu oprit", tray.Icon.Text);
+                    using (service = new StandInService(port))
+                    {
+                        Pump(() => tray.Item(0).Text.StartsWith("Protecție activă"));
+                        Assert.Equal("zenrivik", tray.State);
+                    }
+                }
+            });
+        }
+
+        [Fact]
         public void ScanQuarantinesTheThreatAndRefreshesTheCounts()
         {
             using (var service = new StandInService())
