@@ -31,7 +31,7 @@ namespace ZenriVik.Tests
             {
                 driver.OutputDataReceived += (s, e) => { if (e.Data != null) lock (session.Driver) session.Driver.Add(e.Data); };
                 driver.BeginOutputReadLine();
-                Assert.True(Programs.WaitFor(() => { lock (session.Driver) return session.Driver.Count > 0; }, 10000));
+                Assert.True(Programs.WaitFor(() => { lock (session.Driver) return session.Driver.Count > 0; }, 10000), "the driver did not start listening");
                 foreach (string message in messages) driver.StandardInput.WriteLine(message);
                 driver.StandardInput.Close();
                 using (Process helper = Programs.Start("ZenriVikFilterHelper.exe", "--budget-ms 2000", env))
@@ -51,7 +51,7 @@ namespace ZenriVik.Tests
                     Programs.WaitFor(() => session.Replies.Length >= requests || helper.HasExited, 20000);
                     try { helper.StandardInput.WriteLine("{\"type\":\"stop\"}"); }
                     catch (Exception) { }
-                    Assert.True(helper.WaitForExit(20000));
+                    Assert.True(helper.WaitForExit(20000), "the helper did not stop");
                     reader.Join();
                     session.Exit = helper.ExitCode;
                 }
@@ -117,7 +117,7 @@ namespace ZenriVik.Tests
                     Assert.Contains("\"type\":\"connected\"", helper.StandardOutput.ReadLine());
                     driver.Kill();
                     Assert.Contains("\"code\":\"read-failed\"", helper.StandardOutput.ReadLine());
-                    Assert.True(helper.WaitForExit(20000));
+                    Assert.True(helper.WaitForExit(20000), "the helper did not end after the driver went away");
                     Assert.Equal(5, helper.ExitCode);
                 }
             }

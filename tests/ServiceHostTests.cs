@@ -56,9 +56,9 @@ namespace ZenriVik.Tests
                 int child = int.Parse(File.ReadAllText(script + ".pid"));
                 host.StandardInput.Write("\u0003");
                 host.StandardInput.Flush();
-                Assert.True(host.WaitForExit(20000));
+                Assert.True(host.WaitForExit(20000), "the host did not end on Ctrl+C");
                 Assert.Equal(0, host.ExitCode);
-                Assert.True(Programs.WaitFor(() => !Programs.Alive(child), 10000));
+                Assert.True(Programs.WaitFor(() => !Programs.Alive(child), 10000), "the child outlived the host");
             }
         }
 
@@ -96,17 +96,17 @@ namespace ZenriVik.Tests
             string script = Script(work, "require('fs').writeFileSync(process.argv[1] + '.pid', String(process.pid)); if (process.env.CHILD_EXIT) setTimeout(function () { process.exit(3); }, 1500); setInterval(function () {}, 1000);");
             int host, child;
             StartService(work, script, null, out host, out child);
-            Assert.True(Programs.Alive(child));
+            Assert.True(Programs.Alive(child), "the child is not running");
 
             Process.Start("kill", host.ToString()).WaitForExit();
-            Assert.True(Programs.WaitFor(() => !Programs.Alive(child) && !Programs.Alive(host), 20000));
+            Assert.True(Programs.WaitFor(() => !Programs.Alive(child) && !Programs.Alive(host), 20000), "the service did not stop");
             Assert.Contains("host: stopping pid " + child, File.ReadAllText(Path.Combine(work, "data", "logs", "service.log")));
 
             // An unexpected child exit ends the host itself.
             work = Programs.NewFolder();
             script = Script(work, File.ReadAllText(script));
             StartService(work, script, "1", out host, out child);
-            Assert.True(Programs.WaitFor(() => !Programs.Alive(host), 20000));
+            Assert.True(Programs.WaitFor(() => !Programs.Alive(host), 20000), "the host did not end with its child");
             Assert.Contains("host: unexpected child exit", File.ReadAllText(Path.Combine(work, "data", "logs", "service.log")));
         }
 
@@ -118,7 +118,7 @@ namespace ZenriVik.Tests
             if (childExit != null) info.EnvironmentVariables["CHILD_EXIT"] = childExit;
             Process.Start(info).WaitForExit();
             string childPid = script + ".pid";
-            Assert.True(Programs.WaitFor(() => File.Exists(childPid) && File.Exists(lockFile) && File.ReadAllText(lockFile).Trim().Length > 0, 20000));
+            Assert.True(Programs.WaitFor(() => File.Exists(childPid) && File.Exists(lockFile) && File.ReadAllText(lockFile).Trim().Length > 0, 20000), "the service did not start");
             host = int.Parse(File.ReadAllText(lockFile).Trim());
             child = int.Parse(File.ReadAllText(childPid));
         }
