@@ -126,8 +126,9 @@ function stopWatching() {
   watchers = [];
 }
 
-function isToday(time) {
-  return new Date(time).toDateString() === new Date().toDateString();
+function threatsToday() {
+  const today = new Date().toDateString();
+  return detections.filter((d) => new Date(d.time).toDateString() === today).length;
 }
 
 function escapeHtml(text) {
@@ -142,7 +143,7 @@ function consolePage() {
   return '<!DOCTYPE html><html lang="ro"><head><meta charset="utf-8"><title>ZenriVik — Consolă</title></head><body>'
     + '<main>'
     + '<h1>ZenriVik</h1>'
-    + '<section id="stats"><h2>Sumar</h2><p>Amenințări azi: ' + detections.filter((d) => isToday(d.time)).length
+    + '<section id="stats"><h2>Sumar</h2><p>Amenințări azi: ' + threatsToday()
     + ' · total detectate: ' + detections.length + ' · scanări: ' + totalScans + '</p></section>'
     + '<section id="protection"><h2>Protecție în timp real</h2><p>'
     + (watchers.length > 0 ? 'Activă' : 'Oprită') + ' · ' + watchPaths.length + ' locații urmărite</p></section>'
@@ -179,7 +180,7 @@ async function handle(request, response) {
       return send(response, 200, { ok: true });
     case 'GET /api/stats':
       return send(response, 200, {
-        threatsToday: detections.filter((d) => isToday(d.time)).length,
+        threatsToday: threatsToday(),
         malicious: detections.length,
         totalScans,
       });

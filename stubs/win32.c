@@ -132,15 +132,21 @@ static void *new_handle(object_t object)
     return NULL;
 }
 
-/* Copies the object behind a handle; 0 when the handle is not one of ours or not of that kind. */
+/* Copies the object behind a handle; 0, with ERROR_INVALID_HANDLE, when the handle is not one of
+   ours or not of that kind. */
 static int lookup(void *handle, enum kind kind, object_t *out)
 {
     uintptr_t value = (uintptr_t)handle;
-    if (value == 0 || value % 4 != 0 || value / 4 > MAX_HANDLES) return 0;
-    pthread_mutex_lock(&table_lock);
-    *out = table[value / 4 - 1];
-    pthread_mutex_unlock(&table_lock);
-    return out->kind == kind;
+    out->kind = FREE_SLOT;
+    if (value != 0 && value % 4 == 0 && value / 4 <= MAX_HANDLES)
+    {
+        pthread_mutex_lock(&table_lock);
+        *out = table[value / 4 - 1];
+        pthread_mutex_unlock(&table_lock);
+    }
+    if (out->kind == kind) return 1;
+    errno = ERROR_INVALID_HANDLE;
+    return 0;
 }
 
 static void release_port(port_t *port)
@@ -241,11 +247,7 @@ static uint32_t region_type(const char *name)
 size_t VirtualQueryEx(void *process, void *address, MEMORY_BASIC_INFORMATION *info, size_t length)
 {
     object_t object;
-    if (!lookup(process, PROCESS, &object))
-    {
-        errno = ERROR_INVALID_HANDLE;
-        return 0;
-    }
+    if (!lookup(process, PROCESS, &object)) return 0;
     if (length < sizeof(MEMORY_BASIC_INFORMATION))
     {
         errno = ERROR_INSUFFICIENT_BUFFER;
@@ -299,11 +301,7 @@ int ReadProcessMemory(void *process, const void *address, void *buffer, size_t s
 {
     object_t object;
     if (read != NULL) *read = 0;
-    if (!lookup(process, PROCESS, &object))
-    {
-        errno = ERROR_INVALID_HANDLE;
-        return 0;
-    }
+    if (!lookup(process, PROCESS, &object)) return 0;
     size_t total = 0;
     while (total < size)
     {
@@ -337,11 +335,7 @@ void *CreateEvent(void *attributes, int manual, int initial, const WCHAR *name)
 static int set_event_state(void *handle, int state)
 {
     object_t object;
-    if (!lookup(handle, EVENT, &object))
-    {
-        errno = ERROR_INVALID_HANDLE;
-        return 0;
-    }
+    if (!lookup(handle, EVENT, &object)) return 0;
     pthread_mutex_lock(&object.event->lock);
     object.event->signalled = state;
     if (state) pthread_cond_broadcast(&object.event->changed);
@@ -362,11 +356,7 @@ int ResetEvent(void *handle)
 uint32_t WaitForSingleObject(void *handle, uint32_t milliseconds)
 {
     object_t object;
-    if (!lookup(handle, EVENT, &object))
-    {
-        errno = ERROR_INVALID_HANDLE;
-        return WAIT_FAILED;
-    }
+    if (!lookup(handle, EVENT, &object)) return WAIT_FAILED;
     event_t *event = object.event;
     struct timespec deadline;
     clock_gettime(CLOCK_REALTIME, &deadline);
@@ -538,11 +528,7 @@ int GetOverlappedResult(void *file, OVERLAPPED *overlapped, uint32_t *transferre
 {
     object_t object;
     *transferred = 0;
-    if (!lookup(file, PORT, &object))
-    {
-        errno = ERROR_INVALID_HANDLE;
-        return 0;
-    }
+    if (!lookup(file, PORT, &object)) return 0;
     port_t *port = object.port;
     if (wait && overlapped->hEvent != NULL) WaitForSingleObject(overlapped->hEvent, INFINITE);
     pthread_mutex_lock(&port->lock);

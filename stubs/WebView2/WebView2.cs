@@ -87,7 +87,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         private readonly Control host;
         private readonly Action<string> showText;
-        private IBrowsingContext context;
         private IDocument document;
 
         internal CoreWebView2(Control host, Action<string> showText)
@@ -144,19 +143,14 @@ namespace Microsoft.Web.WebView2.Core
             {
                 html = reader.ReadToEnd();
             }
-            context = BrowsingContext.New(Configuration.Default.WithJs());
-            return context.OpenAsync(delegate(AngleSharp.Io.VirtualResponse page) { page.Content(html).Address(uri); });
+            return BrowsingContext.New(Configuration.Default.WithJs()).OpenAsync(delegate(AngleSharp.Io.VirtualResponse page) { page.Content(html).Address(uri); });
         }
 
         /// <summary>Evaluates the script against the loaded page; the result comes back as JSON text.</summary>
         public Task<string> ExecuteScriptAsync(string javaScript)
         {
-            if (document == null)
-            {
-                context = BrowsingContext.New(Configuration.Default.WithJs());
-                document = context.OpenNewAsync().Result;
-            }
-            Engine engine = context.GetService<JsScriptingService>().GetOrCreateJint(document);
+            if (document == null) document = BrowsingContext.New(Configuration.Default.WithJs()).OpenNewAsync().Result;
+            Engine engine = document.Context.GetService<JsScriptingService>().GetOrCreateJint(document);
             // innerText needs layout, which the stand-in does not do; the text content stands in.
             engine.Execute("Array.prototype.forEach.call(document.querySelectorAll('*'), function (element) {"
                 + " var proto = Object.getPrototypeOf(element); if (!('innerText' in proto))"
