@@ -65,6 +65,22 @@ namespace ZenriVik.Tests
             }
         }
 
+        /// <summary>A tray on a UI thread against a new service, once its first poll has come back.</summary>
+        private static void WithPolledTray(Action<StandInService, Tray> test)
+        {
+            using (var service = new StandInService())
+            {
+                OnUiThread(() =>
+                {
+                    using (var tray = new Tray(service.Url))
+                    {
+                        Pump(() => tray.Item(0).Text.StartsWith("Protecție activă"));
+                        test(service, tray);
+                    }
+                });
+            }
+        }
+
         private static Result Probe(string url)
         {
             return Programs.Run("ZenriVikTray.exe", "--probe 100 --url " + url);
@@ -99,35 +115,28 @@ namespace ZenriVik.Tests
         [Fact]
         public void MenuTogglesProtectionAndExits()
         {
-            using (var service = new StandInService())
+            WithPolledTray((service, tray) =>
             {
-                OnUiThread(() =>
-                {
-                    using (var tray = new Tray(service.Url))
-                    {
-                        Pump(() => tray.Item(0).Text.StartsWith("Protecție activă"));
-                        Assert.Equal("Amenințări azi: 0 · total detectate: 0 · scanări: 0", tray.Item(1).Text);
-                        Assert.Equal("Oprește protecția în timp real", tray.Item(2).Text);
-                        Assert.Equal("ZenriVik — 0 amenințări azi, 0 incidente deschise", tray.Icon.Text);
+                Assert.Equal("Amenințări azi: 0 · total detectate: 0 · scanări: 0", tray.Item(1).Text);
+                Assert.Equal("Oprește protecția în timp real", tray.Item(2).Text);
+                Assert.Equal("ZenriVik — 0 amenințări azi, 0 incidente deschise", tray.Icon.Text);
 
-                        tray.Item(2).PerformClick();
-                        Pump(() => tray.State == "zenrivik-paused");
-                        Assert.Equal(false, service.Get("/api/watch")["running"]);
-                        Assert.Equal("Pornește protecția în timp real", tray.Item(2).Text);
+                tray.Item(2).PerformClick();
+                Pump(() => tray.State == "zenrivik-paused");
+                Assert.Equal(false, service.Get("/api/watch")["running"]);
+                Assert.Equal("Pornește protecția în timp real", tray.Item(2).Text);
 
-                        tray.Item(2).PerformClick();
-                        Pump(() => tray.State == "zenrivik");
-                        Assert.Equal(true, service.Get("/api/watch")["running"]);
+                tray.Item(2).PerformClick();
+                Pump(() => tray.State == "zenrivik");
+                Assert.Equal(true, service.Get("/api/watch")["running"]);
 
-                        // "Ieși" ends the message loop that Run started.
-                        var exit = new System.Windows.Forms.Timer { Interval = 200 };
-                        exit.Tick += delegate { exit.Stop(); tray.Item(tray.Icon.ContextMenuStrip.Items.Count - 1).PerformClick(); };
-                        exit.Start();
-                        tray.Call("Run");
-                        Assert.False(tray.Icon.Visible);
-                    }
-                });
-            }
+                // "Ieși" ends the message loop that Run started.
+                var exit = new System.Windows.Forms.Timer { Interval = 200 };
+                exit.Tick += delegate { exit.Stop(); tray.Item(tray.Icon.ContextMenuStrip.Items.Count - 1).PerformClick(); };
+                exit.Start();
+                tray.Call("Run");
+                Assert.False(tray.Icon.Visible);
+            });
         }
 
         [Fact]
@@ -156,55 +165,41 @@ namespace ZenriVik.Tests
         [Fact]
         public void ScanQuarantinesTheThreatAndRefreshesTheCounts()
         {
-            using (var service = new StandInService())
+            WithPolledTray((service, tray) =>
             {
-                OnUiThread(() =>
-                {
-                    using (var tray = new Tray(service.Url))
-                    {
-                        Pump(() => tray.Item(0).Text.StartsWith("Protecție activă"));
-                        string file;
-                        string folder = StandInService.InfectedFolder(out file);
-                        File.WriteAllText(Path.Combine(folder, "clean.txt"), "nimic");
-                        tray.Call("Scan", folder);
-                        Pump(() => tray.Item(1).Text == "Amenințări azi: 1 · total detectate: 1 · scanări: 1");
-                        Assert.False(File.Exists(file));
-                        Assert.True(File.Exists(Path.Combine(folder, "clean.txt")));
-                        Assert.Single(Directory.GetFiles(Path.Combine(service.Data, "quarantine")));
-                        Assert.Equal("zenrivik-alert", tray.State);
-                    }
-                });
-            }
+                string file;
+                string folder = StandInService.InfectedFolder(out file);
+                File.WriteAllText(Path.Combine(folder, "clean.txt"), "nimic");
+                tray.Call("Scan", folder);
+                Pump(() => tray.Item(1).Text == "Amenințări azi: 1 · total detectate: 1 · scanări: 1");
+                Assert.False(File.Exists(file));
+                Assert.True(File.Exists(Path.Combine(folder, "clean.txt")));
+                Assert.Single(Directory.GetFiles(Path.Combine(service.Data, "quarantine")));
+                Assert.Equal("zenrivik-alert", tray.State);
+            });
         }
 
         [Fact]
         public void NewNoticesOpenTheAlertAndTheListMarksThemRead()
         {
-            using (var service = new StandInService())
+            WithPolledTray((service, tray) =>
             {
-                OnUiThread(() =>
-                {
-                    using (var tray = new Tray(service.Url))
-                    {
-                        Pump(() => tray.Item(0).Text.StartsWith("Protecție activă"));
-                        string file;
-                        service.Post("/api/scan", "{\"path\":\"" + StandInService.InfectedFolder(out file) + "\",\"deep\":true}");
-                        Pump(() => Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "AlertWindow"));
-                        Form alert = Application.OpenForms.Cast<Form>().First(f => f.GetType().Name == "AlertWindow");
-                        Assert.Contains("Vezi carantina", Texts(alert));
-                        Assert.Contains("Fișier: " + file, Texts(alert));
+                string file;
+                service.Post("/api/scan", "{\"path\":\"" + StandInService.InfectedFolder(out file) + "\",\"deep\":true}");
+                Pump(() => Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "AlertWindow"));
+                Form alert = Application.OpenForms.Cast<Form>().First(f => f.GetType().Name == "AlertWindow");
+                Assert.Contains("Vezi carantina", Texts(alert));
+                Assert.Contains("Fișier: " + file, Texts(alert));
 
-                        service.Post("/api/watch/stop", "");
-                        tray.Item(6).PerformClick();
-                        Form list = Application.OpenForms.Cast<Form>().First(f => f.GetType().Name == "NoticeListWindow");
-                        ListView items = list.Controls.OfType<ListView>().Single();
-                        Assert.Equal(2, items.Items.Count);
-                        Assert.Equal("Protecția în timp real a fost oprită", items.Items[0].Text);
-                        foreach (Dictionary<string, object> notice in (object[])service.Get("/api/notices?limit=50")["notices"])
-                            Assert.Equal(true, notice["read"]);
-                    }
-                });
-            }
+                service.Post("/api/watch/stop", "");
+                tray.Item(6).PerformClick();
+                Form list = Application.OpenForms.Cast<Form>().First(f => f.GetType().Name == "NoticeListWindow");
+                ListView items = list.Controls.OfType<ListView>().Single();
+                Assert.Equal(2, items.Items.Count);
+                Assert.Equal("Protecția în timp real a fost oprită", items.Items[0].Text);
+                foreach (Dictionary<string, object> notice in (object[])service.Get("/api/notices?limit=50")["notices"])
+                    Assert.Equal(true, notice["read"]);
+            });
         }
 
         [Fact]
