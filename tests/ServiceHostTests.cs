@@ -44,6 +44,8 @@ namespace ZenriVik.Tests
             info.UseShellExecute = false;
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
+            // Under TERM=dumb (as on CI) Mono's console never takes SIGINT; a user's terminal has a real TERM.
+            info.EnvironmentVariables["TERM"] = "xterm";
             using (Process host = Process.Start(info))
             {
                 var seen = new System.Text.StringBuilder();
