@@ -39,12 +39,13 @@ namespace ZenriVik.Tests
         {
             string work = Programs.NewFolder();
             string script = Script(work, "require('fs').writeFileSync(process.argv[1] + '.pid', String(process.pid)); setInterval(function () {}, 1000);");
-            // script(1) gives the host a terminal, where Ctrl+C is a keystroke as for a user.
-            var info = new ProcessStartInfo("script", "-qfec \"mono " + Path.Combine(Programs.Bin, "ZenriVikService.exe") + " --console " + Node + " " + script + " " + work + "\" /dev/null");
+            // script(1) gives the host a terminal, where Ctrl+C is a keystroke as for a user; exec keeps
+            // script's shell out of the way, since a plain sh would itself die of the Ctrl+C.
+            var info = new ProcessStartInfo("script", "-qfec \"exec mono " + Path.Combine(Programs.Bin, "ZenriVikService.exe") + " --console " + Node + " " + script + " " + work + "\" /dev/null");
             info.UseShellExecute = false;
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
-            // Under TERM=dumb (as on CI) Mono's console never takes SIGINT; a user's terminal has a real TERM.
+            // Under TERM=dumb Mono's console never takes SIGINT; a user's terminal has a real TERM.
             info.EnvironmentVariables["TERM"] = "xterm";
             using (Process host = Process.Start(info))
             {
