@@ -80,6 +80,36 @@ namespace ZenriVik.Tests
         }
 
         [Fact]
+        public void BytesBeforeAnUnreadablePageAreNotJoinedToTheNextRegion()
+        {
+            // Three pages: the first ends with "ZRVK", the second cannot be read, the third starts with "SPLT".
+            string script = Path.Combine(Programs.NewFolder(), "gap.py");
+            File.WriteAllText(script, "import ctypes, mmap, sys\nm = mmap.mmap(-1, 3 * 4096)\nm[4092:4096] = b'ZRVK'\nm[8192:8196] = b'SPLT'\n"
+                + "base = ctypes.addressof(ctypes.c_char.from_buffer(m))\nctypes.CDLL(None).mprotect(ctypes.c_void_p(base + 4096), 4096, 0)\n"
+                + "print(base, flush=True)\nsys.stdin.read()\n");
+            var info = new ProcessStartInfo("python3", script) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (Process child = Process.Start(info))
+            {
+                try
+                {
+                    long third = long.Parse(child.StandardOutput.ReadLine()) + 8192;
+                    string needles = Needles("split\t" + Base64("ZRVKSPLT") + "\nstart\t" + Base64("SPLT\0\0") + "\n");
+                    Result run = Programs.Run("ZenriVikMemoryReader.exe", "--needles " + needles + " --pids " + child.Id + " --max-hit-addresses 100");
+                    Assert.Equal(0, run.Code);
+                    var found = new List<string>();
+                    foreach (Dictionary<string, object> entry in (object[])FirstProcess(Report(run.Out))["hits"])
+                        foreach (string address in (object[])entry["addresses"]) found.Add(entry["id"] + "@" + address);
+                    Assert.Contains("start@0x" + third.ToString("X"), found);
+                    Assert.DoesNotContain(found, hit => hit.StartsWith("split@", StringComparison.Ordinal));
+                }
+                finally
+                {
+                    child.Kill();
+                }
+            }
+        }
+
+        [Fact]
         public void MissingOptionsGiveAJsonErrorAndExit2()
         {
             Result noNeedles = Programs.Run("ZenriVikMemoryReader.exe", "--pids 1");

@@ -401,6 +401,8 @@ internal static class Program
             // starts there to finish in the next block.
             int overlap = automaton.Longest > 1 ? automaton.Longest - 1 : 0;
             byte[] carry = new byte[0];
+            // Where the bytes in carry end; a region that starts anywhere else is not joined to them.
+            long carryEnd = 0;
             while (address >= 0 && address < limit && result.Bytes < maxBytes)
             {
                 MEMORY_BASIC_INFORMATION info;
@@ -423,6 +425,7 @@ internal static class Program
                 if ((info.Protect & PAGE_NOACCESS) != 0) continue;
                 if ((info.Protect & READABLE) == 0) continue;
                 string region = RegionClass(info.Type, info.Protect);
+                if (regionBase != carryEnd) carry = new byte[0];
 
                 result.Regions++;
                 long offset = 0;
@@ -435,6 +438,7 @@ internal static class Program
                     if (consumed <= 0) break;
                     offset += consumed;
                 }
+                carryEnd = regionBase + offset;
             }
             // With maxBytes at zero or below, no block is read and this note is set straight away.
             if (result.Bytes >= maxBytes)
@@ -468,12 +472,16 @@ internal static class Program
         IntPtr read;
         bool ok = ReadProcessMemory(handle, new IntPtr(address), buffer, new IntPtr(size), out read);
         // A block of one page or less that cannot be read is passed over as consumed, but it is
-        // not added to Bytes and is not scanned.
+        // not added to Bytes and is not scanned, and the carry before it is dropped.
         if (!ok)
         {
             // O citire esuata se reincearca pe prima jumatate a blocului;
             // blocurile de cel mult o pagina se sar.
-            if (size <= 4096) return size;
+            if (size <= 4096)
+            {
+                carry = new byte[0];
+                return size;
+            }
             // Only the first half is retried here, and the caller moves on by what that half
             // consumed; for example, a failed 1 MiB read retries 512 KiB and moves on by at most
             // that much.
