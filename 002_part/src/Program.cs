@@ -162,6 +162,9 @@ static class Program
         // One reusable event-backed OVERLAPPED read, polled so a stop request is noticed.
         IntPtr waitEvent = CreateEvent(IntPtr.Zero, true, false, IntPtr.Zero);
         byte[] buffer = new byte[ReadBufferSize];
+        // The driver fills the buffer after FilterGetMessage has returned pending, so it stays
+        // pinned at one address until the port is closed.
+        GCHandle pinned = GCHandle.Alloc(buffer, GCHandleType.Pinned);
         long seq = 0;
         int exit = 0;
         try
@@ -261,16 +264,18 @@ static class Program
                         status = DxStatusInternalError;
                     }
                     else if (verdict == DxVerdictBlock || verdict == DxVerdictQuarantine) _blocked++;
-                    Reply(driver, messageId, verdict, driverSequence, status);
+                    int replied = Reply(driver, messageId, verdict, driverSequence, status);
+                    if (replied < 0) WriteError("reply-failed", "FilterReplyMessage 0x" + replied.ToString("X8", CultureInfo.InvariantCulture));
                 }
             }
         }
         finally
         {
-            // Runs after any break or exception, so the port handle is closed even when the loop
-            // exits during a pending read.
+            // Runs after any break or exception, so the port handle is closed and the buffer
+            // unpinned even when the loop exits during a pending read.
             if (waitEvent != IntPtr.Zero) CloseHandle(waitEvent);
             FilterCloseHandle(driver);
+            pinned.Free();
         }
         // The stats and stopped lines are written only when the loop ends without an exception; an
         // exception reaches Main, which prints a fatal error instead.
