@@ -100,7 +100,7 @@ namespace ZenriVik.Tests
                 Assert.Contains("state=zenrivik-alert", Probe(service.Url).Out);
 
                 service.Post("/api/watch/stop", "");
-                Assert.Contains("state=zenrivik-paused", Probe(service.Url).Out);
+                Assert.Contains("status=Protecție oprită · 1 locații urmărite state=zenrivik-paused", Probe(service.Url).Out);
             }
         }
 

@@ -345,7 +345,7 @@ namespace ZenriVik.Tray
                     int watched = CountItems(watch, "paths");
 
                     statusItem.Text = string.Format(CultureInfo.InvariantCulture,
-                        "Protecție activă · {0} locații urmărite", watched);
+                        protectionOn ? "Protecție activă · {0} locații urmărite" : "Protecție oprită · {0} locații urmărite", watched);
                     threatsItem.Text = string.Format(CultureInfo.InvariantCulture,
                         "Amenințări azi: {0} · total detectate: {1} · scanări: {2}",
                         threats, totalDetected, scans);
