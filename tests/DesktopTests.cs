@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace ZenriVik.Tests
@@ -45,6 +48,32 @@ namespace ZenriVik.Tests
                 Assert.Equal(0, run.Code);
                 Assert.Contains("desktop probe ok:", run.Out);
             }
+        }
+
+        [Fact]
+        public void RetryAfterALaterFailedLoadGivesUpWhenTheServiceStaysAway()
+        {
+            var service = new StandInService();
+            TrayTests.OnUiThread(() =>
+            {
+                const BindingFlags Private = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+                Type type = Assembly.LoadFrom(Path.Combine(Programs.Bin, "ZenriVikDesktop.exe")).GetType("ZenriVik.Desktop.MainWindow", true);
+                using (var window = (Form)Activator.CreateInstance(type, Private, null, new object[] { service.Url, null, Programs.Bin, 0 }, null))
+                {
+                    Func<string, object> field = name => type.GetField(name, Private).GetValue(window);
+                    var action = (Button)field("overlayAction");
+                    window.Show();
+                    TrayTests.Pump(() => (bool)field("navigated"));
+                    service.Dispose();
+                    type.GetMethod("Navigate", Private).Invoke(window, null);
+                    TrayTests.Pump(() => action.Visible);
+                    action.PerformClick();
+                    // The 180 s limit, reached by the next tick.
+                    type.GetField("elapsedSeconds", Private).SetValue(window, 180);
+                    TrayTests.Pump(() => ((Label)field("overlayTitle")).Text == "Serviciul nu răspunde");
+                    Assert.True(action.Visible);
+                }
+            });
         }
 
         [Fact]

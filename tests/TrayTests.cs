@@ -37,7 +37,7 @@ namespace ZenriVik.Tests
             public void Dispose() { ((IDisposable)app).Dispose(); }
         }
 
-        private static void OnUiThread(Action action)
+        internal static void OnUiThread(Action action)
         {
             Exception failure = null;
             var thread = new Thread(() =>
@@ -54,7 +54,7 @@ namespace ZenriVik.Tests
         }
 
         /// <summary>Runs the message loop until the condition holds.</summary>
-        private static void Pump(Func<bool> condition, int timeoutMs = 15000)
+        internal static void Pump(Func<bool> condition, int timeoutMs = 15000)
         {
             DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!condition())

@@ -286,8 +286,12 @@ namespace ZenriVik.Desktop
             overlayTitle.Text = title;
             overlayBody.Text = body;
             overlayAction.Visible = showAction;
-            // Resets the caption that ShowRuntimeMissing replaces.
-            if (showAction) overlayAction.Text = "Reîncearcă";
+            // Resets the caption and the click that ShowRuntimeMissing replaces.
+            if (showAction)
+            {
+                overlayAction.Text = "Reîncearcă";
+                overlayAction.Click -= OpenInBrowserClick;
+            }
             overlay.Visible = true;
             overlay.BringToFront();
         }
@@ -299,7 +303,8 @@ namespace ZenriVik.Desktop
 
         /// <summary>
         /// Before the core is ready, Retry rebuilds the whole environment. Afterwards it restarts
-        /// polling from zero, so the next tick repeats the health check.
+        /// polling from zero, so the next tick repeats the health check, and the console counts as
+        /// not loaded until it navigates again.
         /// </summary>
         private void Retry()
         {
@@ -309,6 +314,7 @@ namespace ZenriVik.Desktop
                 return;
             }
             elapsedSeconds = 0;
+            navigated = false;
             ShowOverlay("Se conectează la serviciul ZenriVik…", "Aștept ca serviciul să răspundă.", false);
             pollTimer.Start();
         }
