@@ -370,7 +370,8 @@ namespace ZenriVik.Tray
                     if (liveness.RecordSuccess())
                     {
                         Notify("Protecția a revenit",
-                            "Serviciul ZenriVik răspunde din nou. Protecția în timp real este activă.",
+                            protectionOn ? "Serviciul ZenriVik răspunde din nou. Protecția în timp real este activă."
+                                : "Serviciul ZenriVik răspunde din nou. Protecția în timp real este oprită.",
                             ToolTipIcon.Info);
                     }
                 }
