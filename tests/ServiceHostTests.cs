@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace ZenriVik.Tests
@@ -100,6 +102,9 @@ namespace ZenriVik.Tests
             int host, child;
             StartService(work, script, null, out host, out child);
             Assert.True(Programs.Alive(child), "the child is not running");
+            // mono-service takes SIGTERM (bit 0x4000 of SigCgt) only once OnStart has returned.
+            string status = "/proc/" + host + "/status";
+            Assert.True(Programs.WaitFor(() => (Convert.ToUInt64(File.ReadAllLines(status).First(l => l.StartsWith("SigCgt:")).Substring(7).Trim(), 16) & 0x4000) != 0, 20000), "the service does not take SIGTERM");
 
             Process.Start("kill", host.ToString()).WaitForExit();
             Assert.True(Programs.WaitFor(() => !Programs.Alive(child) && !Programs.Alive(host), 20000), "the service did not stop");
