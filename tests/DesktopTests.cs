@@ -9,6 +9,7 @@ using Xunit;
 
 namespace ZenriVik.Tests
 {
+    [Collection("Windows Forms")]
     public class DesktopTests
     {
         /// <summary>A desktop run with its own local application data folder, where window.txt lives.</summary>
@@ -53,27 +54,30 @@ namespace ZenriVik.Tests
         [Fact]
         public void RetryAfterALaterFailedLoadGivesUpWhenTheServiceStaysAway()
         {
-            var service = new StandInService();
-            TrayTests.OnUiThread(() =>
+            using (var service = new StandInService())
             {
-                const BindingFlags Private = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-                Type type = Assembly.LoadFrom(Path.Combine(Programs.Bin, "ZenriVikDesktop.exe")).GetType("ZenriVik.Desktop.MainWindow", true);
-                using (var window = (Form)Activator.CreateInstance(type, Private, null, new object[] { service.Url, null, Programs.Bin, 0 }, null))
+                TrayTests.OnUiThread(() =>
                 {
-                    Func<string, object> field = name => type.GetField(name, Private).GetValue(window);
-                    var action = (Button)field("overlayAction");
-                    window.Show();
-                    TrayTests.Pump(() => (bool)field("navigated"));
-                    service.Dispose();
-                    type.GetMethod("Navigate", Private).Invoke(window, null);
-                    TrayTests.Pump(() => action.Visible);
-                    action.PerformClick();
-                    // The 180 s limit, reached by the next tick.
-                    type.GetField("elapsedSeconds", Private).SetValue(window, 180);
-                    TrayTests.Pump(() => ((Label)field("overlayTitle")).Text == "Serviciul nu răspunde");
-                    Assert.True(action.Visible);
-                }
-            });
+                    const BindingFlags Private = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+                    Type type = Assembly.LoadFrom(Path.Combine(Programs.Bin, "ZenriVikDesktop.exe")).GetType("ZenriVik.Desktop.MainWindow", true);
+                    using (var window = (Form)Activator.CreateInstance(type, Private, null, new object[] { service.Url, null, Programs.Bin, 0 }, null))
+                    {
+                        Func<string, object> field = name => type.GetField(name, Private).GetValue(window);
+                        var action = (Button)field("overlayAction");
+                        // The console loads once; a later load fails while the service is away, and the user retries.
+                        window.Show();
+                        TrayTests.Pump(() => (bool)field("navigated"));
+                        service.Dispose();
+                        type.GetMethod("Navigate", Private).Invoke(window, null);
+                        TrayTests.Pump(() => action.Visible);
+                        action.PerformClick();
+                        // The 180 s limit, reached by the next tick.
+                        type.GetField("elapsedSeconds", Private).SetValue(window, 180);
+                        TrayTests.Pump(() => ((Label)field("overlayTitle")).Text == "Serviciul nu răspunde");
+                        Assert.True(action.Visible);
+                    }
+                });
+            }
         }
 
         [Fact]

@@ -10,6 +10,8 @@ using Xunit;
 
 namespace ZenriVik.Tests
 {
+    // One UI thread at a time: a test's windows are closed when its UI thread ends (Application.OpenForms is the whole process's).
+    [Collection("Windows Forms")]
     public class TrayTests
     {
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
