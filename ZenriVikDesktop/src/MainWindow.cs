@@ -508,7 +508,7 @@ namespace ZenriVik.Desktop
                 // dropped. BeginInvoke queues the action without blocking the worker thread, and
                 // exceptions from a form that is closing are swallowed.
                 if (IsDisposed || !IsHandleCreated) return;
-                if (InvokeRequired) BeginInvoke((Delegate)action);
+                if (InvokeRequired) BeginInvoke(action);
                 else action();
             }
             catch (Exception)

@@ -433,7 +433,7 @@ internal static class Program
                 {
                     // The byte budget is checked only between blocks, so the total can go past
                     // maxBytes by less than one CHUNK.
-                    int chunk = (int)Math.Min((long)CHUNK, regionSize - offset);
+                    int chunk = (int)Math.Min(CHUNK, regionSize - offset);
                     int consumed = ReadRegion(handle, regionBase + offset, chunk, ref carry, overlap, automaton, result, region);
                     if (consumed <= 0) break;
                     offset += consumed;

@@ -311,7 +311,7 @@ public sealed class ZenriVikHost : ServiceBase
             svc.StartChildForConsole();
             Console.WriteLine("host: probing for " + probeMs + " ms");
             // The child is not watched during the sleep; only its state at the end is sampled.
-            System.Threading.Thread.Sleep(probeMs);
+            Thread.Sleep(probeMs);
             bool alive = svc.ChildAlive;
             svc.StopChildForConsole();
             Console.WriteLine("host: child alive during probe: " + alive);
