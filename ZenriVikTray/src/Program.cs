@@ -542,10 +542,10 @@ namespace ZenriVik.Tray
             {
                 object value;
                 if (source == null || !source.TryGetValue(key, out value)) return null;
-                ArrayList arr = value as ArrayList;
-                if (arr != null) return new List<object>(arr.ToArray());
-                object[] arr2 = value as object[];
-                if (arr2 != null) return new List<object>(arr2);
+                ArrayList list = value as ArrayList;
+                if (list != null) return new List<object>(list.ToArray());
+                object[] arr = value as object[];
+                if (arr != null) return new List<object>(arr);
                 return null;
             }
 
