@@ -386,8 +386,8 @@ static class Program
         // IntPtr (8+8+4+4+8), so this check passes only in a 64-bit process; in a 32-bit process
         // it is 20.
         if (Marshal.SizeOf(typeof(OVERLAPPED)) != 32) problems.Append("overlapped-size;");
-        problems.Append(CheckContiguous("message-layout", 16, new int[] { ProtocolVersionOffset, MessageTypeOffset, SequenceOffset, ProcessIdOffset, ThreadIdOffset, DesiredAccessOffset, ShareAccessOffset, CreateDispositionOffset, PathLengthOffset, PathOffset }));
-        problems.Append(CheckContiguous("reply-layout", 16, new int[] { ReplyHeaderSize, ReplyHeaderSize + 4, ReplyVerdictOffset, ReplyThreatIdOffset, ReplySequenceOffset }));
+        problems.Append(CheckContiguous("message-layout", HeaderSize, new int[] { ProtocolVersionOffset, MessageTypeOffset, SequenceOffset, ProcessIdOffset, ThreadIdOffset, DesiredAccessOffset, ShareAccessOffset, CreateDispositionOffset, PathLengthOffset, PathOffset }));
+        problems.Append(CheckContiguous("reply-layout", ReplyHeaderSize, new int[] { ReplyHeaderSize, ReplyHeaderSize + 4, ReplyVerdictOffset, ReplyThreatIdOffset, ReplySequenceOffset }));
         byte[] reply = new byte[ReplySize];
         BitConverter.GetBytes(ProtocolVersion).CopyTo(reply, ReplyHeaderSize);
         BitConverter.GetBytes(DxVerdictBlock).CopyTo(reply, ReplyVerdictOffset);
