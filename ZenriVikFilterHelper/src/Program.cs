@@ -500,11 +500,11 @@ static class Program
             StringBuilder target = new StringBuilder(MaxPathChars);
             uint rc = QueryDosDevice(probe, target, target.Capacity);
             if (rc == 0) continue;
-            string device2 = target.ToString();
-            int nul = device2.IndexOf('\0');
-            if (nul >= 0) device2 = device2.Substring(0, nul);
+            string letterDevice = target.ToString();
+            int nul = letterDevice.IndexOf('\0');
+            if (nul >= 0) letterDevice = letterDevice.Substring(0, nul);
             // The comparison ignores case, matching Map's comparer.
-            if (string.Equals(device2, device, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(letterDevice, device, StringComparison.OrdinalIgnoreCase))
             {
                 Map[device] = probe;
                 return probe + tail;
