@@ -522,9 +522,8 @@ namespace ZenriVik.Desktop
                 "Componenta WebView2 Runtime de la Microsoft nu este instalată.\n"
                 + "Instaleaz-o din windowsupdate.microsoft.com și pornește ZenriVik din nou.", true);
             overlayAction.Text = "Deschide în browser";
-            // Removing the handler before adding it keeps a single subscription however often this
-            // screen is shown.
-            overlayAction.Click -= OpenInBrowserClick;
+            // ShowOverlay has just removed the handler, so this keeps a single subscription however
+            // often this screen is shown.
             overlayAction.Click += OpenInBrowserClick;
         }
 
